@@ -69,8 +69,8 @@ class Patcher : Form
             if (e.Error != null) { status.Text = e.Error.Message;
                 MessageBox.Show(e.Error.Message, "تعذّر التطبيق", MessageBoxButtons.OK, MessageBoxIcon.Error, MessageBoxDefaultButton.Button1, MessageBoxOptions.RightAlign | MessageBoxOptions.RtlReading);
                 pick.Enabled = true; }
-            else { status.Text = "تم! الملف المعرّب: " + (string)e.Result;
-                MessageBox.Show("تم تطبيق التعريب بنجاح.\nشغّل الملف الجديد في المحاكي:\n" + (string)e.Result, "تعريب نادر الصالح", MessageBoxButtons.OK, MessageBoxIcon.Information, MessageBoxDefaultButton.Button1, MessageBoxOptions.RightAlign | MessageBoxOptions.RtlReading); }
+            else { status.Text = "تم! الملف المعرّب: " + e.Result;
+                MessageBox.Show("تم تطبيق التعريب بنجاح.\nشغّل الملف الجديد في المحاكي:\n" + e.Result, "تعريب نادر الصالح", MessageBoxButtons.OK, MessageBoxIcon.Information, MessageBoxDefaultButton.Button1, MessageBoxOptions.RightAlign | MessageBoxOptions.RtlReading); }
         };
         w.DoWork += delegate(object s, DoWorkEventArgs e) {
             using (var pr = new BinaryReader(File.OpenRead(patchPath)))
@@ -89,7 +89,7 @@ class Patcher : Form
                 w.ReportProgress(0, "جاري التحقق من الملف الأصلي…");
                 // Progress runs on a 0–1000 scale: source check 0–300, copy 300–600, patching
                 // 600–900, output check 900–1000.
-                string h = HashFile(isoPath, origSize, prog => w.ReportProgress(((int)(prog * 300)), "جاري التحقق من الملف الأصلي…"));
+                string h = HashFile(isoPath, origSize, prog => w.ReportProgress((int)(prog * 300), "جاري التحقق من الملف الأصلي…"));
                 if (h != origHash) throw new Exception("الملف ليس النسخة الأمريكية الأصلية غير المعدّلة (SLUS-21129). التعريب يُطبَّق عليها فقط.");
                 // File.Create in CopyWithProgress overwrites any earlier output of this name.
                 string outPath = Path.Combine(Path.GetDirectoryName(isoPath), "Tenchu - Fatal Shadows (Arabic).iso");
