@@ -64,7 +64,7 @@ class Patcher : Form
         var w = new BackgroundWorker { WorkerReportsProgress = true };
         // ProgressBar throws on a value above Maximum, and the final hash can report a fraction
         // above 1 if patch blocks made the output longer than origSize.
-        w.ProgressChanged += delegate(object s, ProgressChangedEventArgs e) { bar.Value = Math.Min(1000, e.ProgressPercentage); status.Text = (string)e.UserState; };
+        w.ProgressChanged += delegate(object s, ProgressChangedEventArgs e) { bar.Value = Math.Min(bar.Maximum, e.ProgressPercentage); status.Text = (string)e.UserState; };
         w.RunWorkerCompleted += delegate(object s, RunWorkerCompletedEventArgs e) {
             if (e.Error != null) { status.Text = e.Error.Message;
                 MessageBox.Show(e.Error.Message, "تعذّر التطبيق", MessageBoxButtons.OK, MessageBoxIcon.Error, MessageBoxDefaultButton.Button1, MessageBoxOptions.RightAlign | MessageBoxOptions.RtlReading);
