@@ -142,10 +142,10 @@ class Patcher : Form
             return Hex(md5.Hash);
         }
     }
-    static void CopyWithProgress(string a, string b, Action<double> prog)
+    static void CopyWithProgress(string srcPath, string dstPath, Action<double> prog)
     {
-        using (var src = File.OpenRead(a))
-        using (var dst = File.Create(b))
+        using (var src = File.OpenRead(srcPath))
+        using (var dst = File.Create(dstPath))
         {
             var buf = new byte[8 << 20]; long done = 0; long total = src.Length; int r;
             while ((r = src.Read(buf, 0, buf.Length)) > 0) { dst.Write(buf, 0, r); done += r; prog((double)done / total); }
